@@ -1,0 +1,130 @@
+using DalneTec.Common.Calibration;
+using DalneTec.Common.Enumerations;
+using System;
+
+namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
+{
+    public static class TemperatureCorrectionFactory
+    {
+        public static TemperatureCorrection GetTemperatureCorrectionInstance(Cameras cameraType, string calLabel1, string calLabel2, int imgWidth, int imgHeight)
+        {
+            TemperatureCorrection tempCorrection = null; //Null when in raw mode or when cameraType is invalid.
+
+            switch (cameraType)
+            {
+                case Cameras.ARC:
+                    double dlGain = 0.03611;
+                    double dlOffset = 3000;
+                    if (!string.IsNullOrEmpty(calLabel2))
+                    {
+                        string[] calArray = (calLabel2).Split('/');
+                        if (calArray.Length > 2)
+                        {
+                            double.TryParse(calArray[1], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dlGain);
+                            double.TryParse(((calArray.Length > 2) ? calArray[2] : string.Empty), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dlOffset);
+                        }
+                    }
+                    tempCorrection = new ArcTemperatureCorrection(dlGain, dlOffset);
+                    break;
+                case Cameras.ARCBorescope:
+                    tempCorrection = new WDRBorescopeTemperatureCorrection();
+                    break;
+                case Cameras.MIR640:
+                case Cameras.MIRB640:
+                case Cameras.MWIRSDS:
+                    DanuCalibrationDataParser mirParser = new DanuCalibrationDataParser(cameraType);
+                    mirParser.ReadCalibration(calLabel1, calLabel2);
+                    tempCorrection = new MIR640TemperatureCorrection(mirParser.MinTempdK, mirParser.MaxTempdK, mirParser.SHCoeffs[0], mirParser.SHCoeffs[1], mirParser.SHCoeffs[2], mirParser.SHCoeffs[3]);
+                    break;
+                case Cameras.LWIR640:
+                    DanuCalibrationDataParser calculator = new DanuCalibrationDataParser(cameraType);
+                    calculator.ReadCalibration(calLabel1, calLabel2);                 
+                    tempCorrection = new LWIR640TemperatureCorrection(calculator.MinTempdK, calculator.MaxTempdK, calculator.SHCoeffs[0], calculator.SHCoeffs[1], calculator.SHCoeffs[2], calculator.SHCoeffs[3]);
+                    break;
+                case Cameras.NIR2K:
+                case Cameras.NIR656:
+                    NIR2KCalibrationDataParser nirParser = new NIR2KCalibrationDataParser();
+                    nirParser.ParseCalibrationLabel(calLabel1, calLabel2);
+                    tempCorrection = new NIR2KTemperatureCorrection(nirParser.MinTempdK, nirParser.MaxTempdK, nirParser.Gain, nirParser.Offset, nirParser.ATCGain, nirParser.ATCOffset, nirParser.SHCoeffs[0], nirParser.SHCoeffs[1], nirParser.SHCoeffs[2]);
+                    break;
+                case Cameras.SDS640:
+                    BelCalibrationDataParser belParser = new BelCalibrationDataParser();
+                    belParser.ParseCalibrationLabel(calLabel2);
+                    tempCorrection = new SDS640TemperatureCorrection(belParser.MinTempdK, belParser.MaxTempdK, belParser.CoeffA, belParser.CoeffB, belParser.CoeffC, belParser.CoeffH);
+                    break;
+                case Cameras.NIR: //FTIE1000
+                    Ftie1000CalibrationLabelParser nirLabelParser = new Ftie1000CalibrationLabelParser();
+                    nirLabelParser.ParseCalibrationLabel(calLabel2);
+                    if (nirLabelParser.Filter == CameraFilters.None)
+                    {
+                        tempCorrection = new Ftie1000StdTemperatureCorrection(nirLabelParser.DLTrim, nirLabelParser.TemperatureRangeC, 
+                            nirLabelParser.VersionNumber, nirLabelParser.CameraTemperatureAtCalibration);
+                    }
+                    else
+                    {
+                        tempCorrection = new Ftie1000BorescopeTemperatureCorrection(nirLabelParser.DLTrim, nirLabelParser.TemperatureRangeC,
+                            nirLabelParser.VersionNumber, nirLabelParser.CameraTemperatureAtCalibration);
+                    }
+                    
+                    break;
+                case Cameras.FTIEA:
+                    string[] data = calLabel2.Split('/');
+                    int calgroup = Convert.ToInt32(data[0], System.Globalization.CultureInfo.InvariantCulture);
+                    double gain = Convert.ToDouble(data[1], System.Globalization.CultureInfo.InvariantCulture);
+                    double offset = Convert.ToDouble(data[2], System.Globalization.CultureInfo.InvariantCulture);
+
+                    if (imgWidth == 320 && imgHeight == 240) //FTI
+                    {
+                        //Default case is for 39C  -50C - 3050C scenario
+                        switch (calgroup)
+                        {                            
+                            case 39:
+                                tempCorrection = new FTI39TemperatureCorrection(gain, offset);
+                                break;
+                            case 49:
+                                tempCorrection = new FTI49TemperatureCorrection(gain, offset);
+                                break;
+                            case 80:
+                                tempCorrection = new FTI80TemperatureCorrection(gain, offset);
+                                break;
+                            default:
+                                tempCorrection = new FTI39TemperatureCorrection(gain, offset);
+                                break;
+                        }
+                    }
+                    else if (imgWidth == 384 && imgHeight == 288) //FTIEA
+                    {
+                        switch (calgroup) //EA calgroup = temp scenario being used
+                        {
+                            case 80:
+                                tempCorrection = new FTIEA80TemperatureCorrection(gain, offset);
+                                break;
+                            case 81:
+                                tempCorrection = new FTIEA81TemperatureCorrection(gain, offset);
+                                break;
+                            case 49:
+                                tempCorrection = new FTIEA49TemperatureCorrection(gain, offset);
+                                break;
+                            case 39:
+                                tempCorrection = new FTIEA39TemperatureCorrection(gain, offset);
+                                break;
+                            case 35:
+                                tempCorrection = new FTIEA35TemperatureCorrection(gain, offset);
+                                break;
+                            default:
+                                tempCorrection = new FTIEA80TemperatureCorrection(gain, offset);
+                                break;
+                        }
+                    }
+                    else
+                    {
+                        tempCorrection = null;
+                    }
+                    break;
+                default:                    
+                    return null;
+            }
+            return tempCorrection;
+        }
+    }
+}
