@@ -3,10 +3,6 @@ using System.Text;
 using System.Diagnostics;
 using System.Globalization;
 using DalneTec.Common.Enumerations;
-using DalneTec.Common.Imager.Enumerations;
-using DalneTec.Common.Imager.EventArguments;
-using DalneTec.Common.Imager.ConfigurationClasses;
-using DalneTec.Common.Imager.CalibrationData;
 using static System.Buffer;
 using static System.Math;
 

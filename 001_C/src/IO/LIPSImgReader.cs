@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Common.Utilities;
 using DalneTec.Common.Enumerations;
 using DalneTec.Common.Imaging;
 using DalneTec.Common.Settings;

@@ -1,4 +1,4 @@
-using DalneTec.Common.Imager.Enumerations;
+using DalneTec.Common.Enumerations;
 
 namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
 {

@@ -1,5 +1,5 @@
 using System;
-using DalneTec.Common.Imager.Enumerations;
+using DalneTec.Common.Enumerations;
 
 namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
 {

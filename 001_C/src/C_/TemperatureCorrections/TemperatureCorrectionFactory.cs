@@ -1,4 +1,3 @@
-using DalneTec.Common.Calibration;
 using DalneTec.Common.Enumerations;
 using System;
 
@@ -55,15 +54,13 @@ namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
                 case Cameras.NIR: //FTIE1000
                     Ftie1000CalibrationLabelParser nirLabelParser = new Ftie1000CalibrationLabelParser();
                     nirLabelParser.ParseCalibrationLabel(calLabel2);
-                    if (nirLabelParser.Filter == CameraFilters.None)
+                    if (nirLabelParser.Filter == Ftie1000ScaleShapeFilters.Standard)
                     {
-                        tempCorrection = new Ftie1000StdTemperatureCorrection(nirLabelParser.DLTrim, nirLabelParser.TemperatureRangeC, 
-                            nirLabelParser.VersionNumber, nirLabelParser.CameraTemperatureAtCalibration);
+                        tempCorrection = null; //Ftie1000Std: scale-shape data not available, calibration unsupported
                     }
                     else
                     {
-                        tempCorrection = new Ftie1000BorescopeTemperatureCorrection(nirLabelParser.DLTrim, nirLabelParser.TemperatureRangeC,
-                            nirLabelParser.VersionNumber, nirLabelParser.CameraTemperatureAtCalibration);
+                        tempCorrection = null; //Ftie1000Borescope: scale-shape data not available, calibration unsupported
                     }
                     
                     break;
@@ -79,16 +76,16 @@ namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
                         switch (calgroup)
                         {                            
                             case 39:
-                                tempCorrection = new FTI39TemperatureCorrection(gain, offset);
+                                tempCorrection = null; //FTI39: scale-shape data not available, calibration unsupported
                                 break;
                             case 49:
-                                tempCorrection = new FTI49TemperatureCorrection(gain, offset);
+                                tempCorrection = null; //FTI49: scale-shape data not available, calibration unsupported
                                 break;
                             case 80:
-                                tempCorrection = new FTI80TemperatureCorrection(gain, offset);
+                                tempCorrection = null; //FTI80: scale-shape data not available, calibration unsupported
                                 break;
                             default:
-                                tempCorrection = new FTI39TemperatureCorrection(gain, offset);
+                                tempCorrection = null; //FTI39: scale-shape data not available, calibration unsupported
                                 break;
                         }
                     }
@@ -97,13 +94,13 @@ namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
                         switch (calgroup) //EA calgroup = temp scenario being used
                         {
                             case 80:
-                                tempCorrection = new FTIEA80TemperatureCorrection(gain, offset);
+                                tempCorrection = null; //FTIEA80: scale-shape data not available, calibration unsupported
                                 break;
                             case 81:
-                                tempCorrection = new FTIEA81TemperatureCorrection(gain, offset);
+                                tempCorrection = null; //FTIEA81: scale-shape data not available, calibration unsupported
                                 break;
                             case 49:
-                                tempCorrection = new FTIEA49TemperatureCorrection(gain, offset);
+                                tempCorrection = null; //FTIEA49: scale-shape data not available, calibration unsupported
                                 break;
                             case 39:
                                 tempCorrection = new FTIEA39TemperatureCorrection(gain, offset);
@@ -112,7 +109,7 @@ namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
                                 tempCorrection = new FTIEA35TemperatureCorrection(gain, offset);
                                 break;
                             default:
-                                tempCorrection = new FTIEA80TemperatureCorrection(gain, offset);
+                                tempCorrection = null; //FTIEA80: scale-shape data not available, calibration unsupported
                                 break;
                         }
                     }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
-using System.Windows.Ink;
 using System.Xml.Linq;
 using DalneTec.Common.AoiAlarms;
 using DalneTec.Common.Enumerations;
@@ -333,8 +332,8 @@ namespace DalneTec.Common.Recording
                 else
                 {
                     ushort cameraSwCaltemp_dK = TemperatureConverter.ConvertCelsiusToDeciKelvin(cameraSwCalTemp);
-                    paletteMinTemp = TemperatureConverter.ConvertDeciKelvinToCelsius((int)_correction.RawToTemperaturedK(t2MinTemp, 1.0, cameraSwCaltemp_dK, BackgroundMode.Off, 0.0, 1.0), convertFromLegacyJpegMetadataUnits: false);
-                    paletteMaxTemp = TemperatureConverter.ConvertDeciKelvinToCelsius((int)_correction.RawToTemperaturedK(t2MaxTemp, 1.0, cameraSwCaltemp_dK, BackgroundMode.Off, 0.0, 1.0), convertFromLegacyJpegMetadataUnits: false);
+                    paletteMinTemp = TemperatureConverter.ConvertDeciKelvinToCelsius((int)_correction.RawToTemperaturedK(t2MinTemp, 1.0, cameraSwCaltemp_dK, BackgroundMode.Off, 0.0, 1.0), false);
+                    paletteMaxTemp = TemperatureConverter.ConvertDeciKelvinToCelsius((int)_correction.RawToTemperaturedK(t2MaxTemp, 1.0, cameraSwCaltemp_dK, BackgroundMode.Off, 0.0, 1.0), false);
                 }
                 _metaData.PaletteSettings.PaletteRangeMinC = Convert.ToInt32(paletteMinTemp);
                 _metaData.PaletteSettings.PaletteRangeMaxC = Convert.ToInt32(paletteMaxTemp);
@@ -1422,9 +1421,9 @@ namespace DalneTec.Common.Recording
                         temperatureValueArray[j] = tempe_ushort;
                         sumTemps += tempe_ushort;
                     }
-                    minTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[minIdxUintRaw], convertFromLegacyJpegMetadataUnits: false);
-                    avgTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[(ushort)((float)sumTemps / imgLen)], convertFromLegacyJpegMetadataUnits: false);
-                    maxTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[maxIdxUintRaw], convertFromLegacyJpegMetadataUnits: false);
+                    minTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[minIdxUintRaw], false);
+                    avgTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[(ushort)((float)sumTemps / imgLen)], false);
+                    maxTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[maxIdxUintRaw], false);
                 }
                 else
                 {

@@ -1,4 +1,3 @@
-using DalneTec.Common.Logger;
 using System;
 
 namespace DalneTec.Common.Imaging

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using DalneTec.Common.Enumerations;
 using DalneTec.Common.Roi;
-using DalneTec.LIT.ReactivePhotonicsInterface.Data;
 
 namespace DalneTec.Common.Constant  //aka Top Level shared artifacts
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using BrotliSharpLib;
 using K4os.Compression.LZ4;
 using DalneTec.Common.Imaging;
 

@@ -1,4 +1,4 @@
-using DalneTec.LIT.ReactivePhotonicsInterface.Data;
+using DalneTec.Common.Enumerations;
 
 namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
 {

@@ -1,0 +1,11 @@
+namespace DalneTec.Common.Enumerations
+{
+    public enum AlarmStatus
+    {
+        Normal,
+        HighWarning,
+        HighAlarm,
+        LowWarning,
+        LowAlarm,
+    }
+}

@@ -1,0 +1,9 @@
+namespace DalneTec.Common.Enumerations
+{
+    public enum AtcDomains
+    {
+        None,
+        Raw,
+        Temp,
+    }
+}

@@ -1,0 +1,10 @@
+namespace DalneTec.Common.Enumerations
+{
+    public enum BackgroundMode
+    {
+        Off,
+        Internal,
+        Comms,
+        AmbientTemperature,
+    }
+}

@@ -1,0 +1,8 @@
+namespace DalneTec.Common.Enumerations
+{
+    public enum Ftie1000ScaleShapeFilters
+    {
+        Standard,
+        Borescope,
+    }
+}

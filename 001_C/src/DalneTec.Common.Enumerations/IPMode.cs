@@ -1,0 +1,6 @@
+namespace DalneTec.Common.Enumerations
+{
+    public enum IPMode
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace DalneTec.Common.Enumerations
+{
+    public enum PaletteState
+    {
+        ContinousAuto,
+    }
+}

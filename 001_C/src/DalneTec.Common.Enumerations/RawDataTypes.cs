@@ -1,0 +1,10 @@
+namespace DalneTec.Common.Enumerations
+{
+    public enum RawDataTypes
+    {
+        DeciK,
+        DeciC,
+        DL,
+        DeciKNoEmissOrWindow,
+    }
+}

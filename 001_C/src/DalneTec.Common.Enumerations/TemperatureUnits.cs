@@ -1,0 +1,9 @@
+namespace DalneTec.Common.Enumerations
+{
+    public enum TemperatureUnits
+    {
+        C,
+        F,
+        K,
+    }
+}

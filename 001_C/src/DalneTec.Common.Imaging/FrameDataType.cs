@@ -1,0 +1,10 @@
+namespace DalneTec.Common.Imaging
+{
+    public enum FrameDataType
+    {
+        Brightness,
+        Temperature,
+        RawCounts,
+        Uint8,
+    }
+}

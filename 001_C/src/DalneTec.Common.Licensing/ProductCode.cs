@@ -1,0 +1,6 @@
+namespace DalneTec.Common.Licensing
+{
+    public enum ProductCode
+    {
+    }
+}
