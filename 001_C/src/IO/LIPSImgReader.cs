@@ -393,7 +393,7 @@ namespace DalneTec.Common.Recording
           tempSum += num;
         }
         imgMin = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[imgMinRaw], false);
-        imgMean = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[(int)(ushort)((float)tempSum / length)], false);
+        imgMean = TemperatureConverter.ConvertDeciKelvinToCelsius((int)(tempSum / length), false);
         imgMax = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[imgMaxRaw], false);
       }
       else
@@ -411,7 +411,7 @@ namespace DalneTec.Common.Recording
             imgMaxRaw = image[index];
             imgMaxIndex = index;
           }
-          ushort num = _b2tLUT[image[index]];
+          ushort num = image[index];
           tempImage[index] = (ushort)(num + 2731);
           tempSum += num;
         }

@@ -1422,7 +1422,7 @@ namespace DalneTec.Common.Recording
                         sumTemps += tempe_ushort;
                     }
                     minTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[minIdxUintRaw], false);
-                    avgTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[(ushort)((float)sumTemps / imgLen)], false);
+                    avgTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius((int)(sumTemps / (ulong)imgLen), false);
                     maxTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[maxIdxUintRaw], false);
                 }
                 else
@@ -1440,7 +1440,7 @@ namespace DalneTec.Common.Recording
                             maxIdxUintRaw = brightnessArray[i2];
                             maxIdx = i2;
                         }
-                        ushort tempe_ushort2 = _b2tLUT[brightnessArray[i2]];
+                        ushort tempe_ushort2 = brightnessArray[i2];
                         temperatureValueArray[i2] = (ushort)(tempe_ushort2 + 2731);
                         sumTemps += tempe_ushort2;
                     }

@@ -146,8 +146,8 @@ namespace DalneTec.Common.Recording
         public FastFileStream(string path, FileMode fileMode, FileAccess fileAccess)
             : base(path, fileMode, fileAccess)
         {
-            _position = Position;
-            _length = Length;
+            _position = base.Position;
+            _length = base.Length;
         }
 
         public override long Length => _length;
