@@ -447,8 +447,8 @@ public class PlaybackDevice : CameraBase, IPlaybackDevice
                     TagCreator.UpdateTag(tagIds[CameraDeviceTagId.DeviceType], GetCameraType());
                     TagCreator.UpdateTag(tagIds[CameraDeviceTagId.NetworkSettings], _currentFilePath ?? "File Playback");
                     var tempRange = GetTemperatureRange();
-                    TagCreator.UpdateTag(tagIds[CameraDeviceTagId.CameraMaxTemp], tempRange[0]);
-                    TagCreator.UpdateTag(tagIds[CameraDeviceTagId.CameraMinTemp], tempRange[1]);
+                    TagCreator.UpdateTag(tagIds[CameraDeviceTagId.CameraMaxTemp], tempRange[1]);
+                    TagCreator.UpdateTag(tagIds[CameraDeviceTagId.CameraMinTemp], tempRange[0]);
                     TagCreator.UpdateTag(tagIds[CameraDeviceTagId.ConstantAmbientTemperature], false);
                     TagCreator.UpdateTag(tagIds[CameraDeviceTagId.CalibrationDate], GetCameraCalibrationDate().ToString("u"));
                 }
@@ -684,7 +684,7 @@ public class PlaybackDevice : CameraBase, IPlaybackDevice
             CloseFile();
 
             _fileReader = ImageFileFactory.OpenRead(filePath);
-            if (_fileReader?.FrameCount <= 0)
+            if (_fileReader == null || _fileReader.FrameCount <= 0)
             {
                 return false;
             }
