@@ -85,6 +85,9 @@ namespace DalneTec.Common.Recording
             }
         }
 
+        /// <summary>
+        /// Between its marker and its check value, a version 9 header is laid out as a version 8 header.
+        /// </summary>
         public unsafe partial struct HeaderStructV9
         {
             /// <summary>Marks the start of a version 9 header.</summary>
@@ -92,58 +95,22 @@ namespace DalneTec.Common.Recording
 
             public static HeaderStructV9 CreateFromHeader(ImageFileHeader header)
             {
-                var headerStruct = new HeaderStructV9
-                {
-                    FileVersion = header.FileVersion,
-                    ProductCode = (ushort)header.ProductCode,
-                    CameraType = (ushort)header.CameraType,
-                    ImageWidth = header.ImageWidth,
-                    ImageHeight = header.ImageHeight,
-                    WindowTransmission = header.WindowTransmission,
-                    FrameRate = header.FrameRate,
-                    OnCameraEmissivity = header.OnCameraEmissivity,
-                    OnCameraBgTempC = header.OnCameraBgTempC,
-                    OnCameraBgMode = (ushort)header.OnCameraBgMode,
-                    FrameDataIsBrightness = header.FrameDataType == FrameDataType.Brightness,
-                    FrameMetadataSize = header.FrameMetaDataSize,
-                    DateTimeTicks = header.DateTimeTicks,
-                    MetaDataOffset = header.MetaDataPos
-                };
+                var headerStruct = new HeaderStructV9();
                 for (int i = 0; i < MarkerLength; ++i)
                 {
                     headerStruct.Marker[i] = MarkerValue[i];
                 }
-                WriteAscii(header.CalLabel1, headerStruct.CalLabel1, CalLabelDataSize);
-                WriteAscii(header.CalLabel2, headerStruct.CalLabel2, CalLabelDataSize);
-                WriteAscii(header.TimeZoneOffSet, headerStruct.TimeZoneOffset, TimeZoneOffsetDataSize);
+                *(HeaderStructV8*)&headerStruct.FileVersion = HeaderStructV8.CreateFromHeader(header);
                 return headerStruct;
             }
 
             public ImageFileHeader ToImageFileHeader()
             {
-                fixed (byte* calLabel1 = CalLabel1, calLabel2 = CalLabel2, timeZoneOffset = TimeZoneOffset)
+                fixed (ushort* body = &FileVersion)
                 {
-                    return new ImageFileHeader
-                    {
-                        HeaderSize = GetStructSize(),
-                        FileVersion = FileVersion,
-                        ProductCode = (ProductCode)ProductCode,
-                        CameraType = (Cameras)CameraType,
-                        ImageWidth = ImageWidth,
-                        ImageHeight = ImageHeight,
-                        WindowTransmission = WindowTransmission,
-                        FrameRate = FrameRate,
-                        OnCameraEmissivity = OnCameraEmissivity,
-                        OnCameraBgTempC = OnCameraBgTempC,
-                        OnCameraBgMode = (BackgroundMode)OnCameraBgMode,
-                        CalLabel1 = ReadAscii(calLabel1, CalLabelDataSize),
-                        CalLabel2 = ReadAscii(calLabel2, CalLabelDataSize),
-                        FrameDataType = FrameDataIsBrightness ? FrameDataType.Brightness : FrameDataType.Temperature,
-                        FrameMetaDataSize = FrameMetadataSize,
-                        DateTimeTicks = DateTimeTicks,
-                        TimeZoneOffSet = ReadAscii(timeZoneOffset, TimeZoneOffsetDataSize),
-                        MetaDataPos = MetaDataOffset
-                    };
+                    var header = ((HeaderStructV8*)body)->ToImageFileHeader();
+                    header.HeaderSize = GetStructSize();
+                    return header;
                 }
             }
         }
