@@ -72,7 +72,7 @@ namespace PlaybackHost
             }
             // Play to the end, printing each frame as it arrives.
             int lastPrinted = -1;
-            device.FrameReceived += (s, e) =>
+            EventHandler printFrame = (s, e) =>
             {
                 var index = playback.CurrentFrameIndex;
                 if (!playback.IsPaused && index != lastPrinted)
@@ -81,12 +81,30 @@ namespace PlaybackHost
                     lastPrinted = index;
                 }
             };
+            device.FrameReceived += printFrame;
             playback.Play();
             Console.WriteLine($"Playing {playback.TotalFrameCount} frames of {device.GetCameraType()}, {device.GetCameraResolution()[0]}x{device.GetCameraResolution()[1]} " +
                 $"at {device.GetFrameRate()} fps ({playback.GetEstimatedDuration().TotalSeconds:0.00} s), " +
                 $"connected: {tagStore.ReadTagValue<bool>(new TagId(device.TagIdPrefix, "IsConnected"))}");
             ended.Wait(Patience);
             Print($"ended at {playback.CurrentFrameIndex,4}", NextFrame(device, playback));
+            device.FrameReceived -= printFrame;
+
+            // Play again from the start and pause a few frames in.
+            var pauseAt = Math.Min(3, playback.TotalFrameCount - 1);
+            var reached = new ManualResetEventSlim(pauseAt == 0);
+            playback.FramePositionChanged += (s, e) =>
+            {
+                if (e.FrameIndex >= pauseAt)
+                {
+                    reached.Set();
+                }
+            };
+            playback.GoToStart();
+            playback.Play();
+            reached.Wait(Patience);
+            playback.Pause();
+            Print($"pause at {playback.CurrentFrameIndex,4}", NextFrame(device, playback));
 
             playback.SeekToFrame(playback.TotalFrameCount / 2);
             Print($"seek  to {playback.CurrentFrameIndex,4}", NextFrame(device, playback));
