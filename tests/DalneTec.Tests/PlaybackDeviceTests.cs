@@ -261,7 +261,7 @@ namespace DalneTec.Tests
         [Fact]
         public void DisconnectStopsTheReadLoopAndClosesTheFile()
         {
-            var device = LoadedDevice(out _);
+            var device = LoadedDevice(out var tags);
             var loaded = new List<bool>();
             device.FileLoadedChanged += (s, e) => loaded.Add(e.IsLoaded);
             WaitForFrame(device, f => true, device.Play);
@@ -275,6 +275,8 @@ namespace DalneTec.Tests
             Assert.False(device.IsConnected);
             Assert.False(device.IsFileLoaded);
             Assert.Equal(new[] { false }, loaded);
+            Assert.False(tags.ReadTagValue<bool>(new TagId(device.TagIdPrefix, "IsConnected")));
+            Assert.Equal("NotConnected", tags.ReadTagValue<string>(new TagId(device.TagIdPrefix, "ConnectionStatus")));
         }
     }
 }

@@ -57,8 +57,9 @@ namespace DalneTec.Devices.Api.Level2
         public override void Disconnect()
         {
             StopStreaming();
-            DisconnectFromCamera();
+            _connectionStatus = DeviceLevel1Enumerations.ConnectionStatus.NotConnected;
             UpdateConfigurationTags();
+            DisconnectFromCamera();
         }
 
         protected abstract bool CanConnect();
