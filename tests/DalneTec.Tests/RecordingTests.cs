@@ -186,6 +186,19 @@ namespace DalneTec.Tests
         }
 
         [Fact]
+        public void ImgxVersion9WithOnlyASingleFrameReadsItsPixels()
+        {
+            var path = TempPath(".imgx");
+            var image = Pixels(6, 7, 60000, 12);
+            WriteErfxV9(path, ArcHeader(3, 2, 10.0), new[] { image }, new[] { SingleFrame });
+
+            using var reader = ImageFileFactory.OpenRead(path);
+
+            Assert.Equal(1, reader.FrameCount);
+            Assert.Equal(image, Read(reader, 0).FrameData.RawValues);
+        }
+
+        [Fact]
         public void ErfxWithALegacyHeaderIsReadThroughItsVersionLayout()
         {
             var path = TempPath(".erfx");

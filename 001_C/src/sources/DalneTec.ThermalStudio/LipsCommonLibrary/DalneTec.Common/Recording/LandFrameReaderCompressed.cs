@@ -109,7 +109,7 @@ namespace DalneTec.Common.Recording
 
             // Delta frames need a reference frame to decompress
             // force read the keyframe into the buffer if its not loaded
-            if (frameFileInfo.FrameDeltaType != 0 && _loadedKeyFramePosition != frameFileInfo.KeyFrameLocation)
+            if (frameFileInfo.FrameDeltaType != 0 && frameFileInfo.FrameDeltaType != SingleFrameCompressModeFlag && _loadedKeyFramePosition != frameFileInfo.KeyFrameLocation)
             {
                 ReadFrame(frameFileInfo.KeyFrameLocation, reader, header);
             }
