@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Xml.Linq;
+using DalneTec.Common.Enumerations;
 using DalneTec.Common.Imaging;
 using DalneTec.Common.Recording;
 using DalneTec.Devices.Api.Level2;
@@ -36,7 +37,7 @@ namespace DalneTec.Tests
         [Fact]
         public void FrameCopiesAreDeepAndPixelsAreFoundByLocation()
         {
-            var frame = new ImageFrame(new ImageFrame(6) { AmbientC = 31f });
+            var frame = new ImageFrame(new ImageFrame(6) { AmbientC = 31f, Offset = 2, IsRelativeValues = true, DisplayUnits = TemperatureUnits.F });
             frame.MetaData.FrameWidth = 3;
             frame.MetaData.FrameHeight = 2;
             for (int i = 0; i < 6; ++i)
@@ -49,6 +50,9 @@ namespace DalneTec.Tests
             frame.FrameData.DeciKValues[4] = 0;
 
             Assert.Equal(31f, copy.AmbientC);
+            Assert.Equal(2, copy.Offset);
+            Assert.True(copy.IsRelativeValues);
+            Assert.Equal(TemperatureUnits.F, copy.DisplayUnits);
             Assert.Equal(3, copy.MetaData.FrameWidth);
             Assert.Equal(3004, copy.GetDeciKAtLocation(1, 1));
             Assert.Equal(3005, copy.GetDeciKAtLocation(2, 5));  // past the end: the last pixel

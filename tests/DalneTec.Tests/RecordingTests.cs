@@ -153,6 +153,11 @@ namespace DalneTec.Tests
             Assert.Equal(51f, second.MetaData.MeanTempC);
             Assert.Equal(11f, second.MetaData.MinTempC);
             Assert.Equal(frames[0], Read(reader, 0).FrameData.RawValues);
+
+            var upperCase = Path.ChangeExtension(path, ".ERFX");
+            File.Copy(path, upperCase);
+            using var upperCaseReader = ImageFileFactory.OpenRead(upperCase);
+            Assert.Equal(2, upperCaseReader.FrameCount);
         }
 
         [Fact]

@@ -105,6 +105,15 @@ namespace DalneTec.Tests
             read.IsEnabled = true;
             Assert.Equal(new[] { ("Ladle", true) }, changes);
             Assert.Empty(RoiGroupSettings.FromXml(null).RoiGroupList);
+
+            // A new group, and one read without its AvailableRois, have no ROIs yet.
+            settings.AddRoiGroup(new RoiGroup { GroupId = "g2", Name = "Empty" });
+            settings.AddRoiGroup(RoiGroup.FromXml(XElement.Parse("<RoiGroup><GroupId>g3</GroupId></RoiGroup>")));
+            var again = RoiGroupSettings.FromXml(settings.AsXml());
+            Assert.Empty(again.RoiGroupList[1].AvailableRoisList);
+            Assert.Empty(again.RoiGroupList[2].AvailableRoisList);
+            settings.DeleteAllRoiGroups();
+            Assert.Empty(settings.RoiGroupList);
         }
 
         [Fact]

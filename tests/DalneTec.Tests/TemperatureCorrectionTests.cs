@@ -244,7 +244,7 @@ namespace DalneTec.Tests
         {
             var parser = new Ftie1000CalibrationLabelParser();
             // DL scale 10% above the standard 800-1400C limit: a trim of 10% in 0.25% steps, 40.
-            var label = parser.CreateCalibrationLabel(2, "180321", 0, 50, 800, 1400, 27f, -3, 5, 300, (float)(0.00085813789 * 1.1));
+            var label = parser.CreateCalibrationLabel(2, "210318", 0, 50, 800, 1400, 27f, -3, 5, 300, (float)(0.00085813789 * 1.1));
 
             parser.ParseCalibrationLabel(label);
 
@@ -259,6 +259,11 @@ namespace DalneTec.Tests
             Assert.Equal(5, parser.ImageCentreY);
             Assert.Equal(300, parser.Gain);
             Assert.Equal(40, parser.DLTrim);
+
+            // A day before the 10th and the 1400-3000C range.
+            parser.ParseCalibrationLabel(parser.CreateCalibrationLabel(2, "240705", 0, 25, 1400, 3000, 25f, 0, 0, 280, 0.0000066127179f));
+            Assert.Equal(new DateTime(2024, 7, 5), parser.CalibrationDate);
+            Assert.Equal(new[] { 1400, 3000 }, parser.TemperatureRangeC);
 
             var wrongLength = new Ftie1000CalibrationLabelParser();
             wrongLength.ParseCalibrationLabel(label + "0");

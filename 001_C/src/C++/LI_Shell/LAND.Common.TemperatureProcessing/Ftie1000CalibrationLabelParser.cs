@@ -366,7 +366,7 @@ namespace DalneTec.Common.TemperatureProcessing
 			monthNum = Convert.ToByte(month);
 			dayNum = Convert.ToByte(day);
 
-			dayNum -= 10;
+			yearNum -= 10;
 
 			switch (rangeTMinC)
 			{
@@ -386,7 +386,7 @@ namespace DalneTec.Common.TemperatureProcessing
 					rangeCode = 2;
 					break;
 
-				case 1800:
+				case 1400:
 					rangeCode = 3;
 					break;
 
@@ -525,9 +525,9 @@ namespace DalneTec.Common.TemperatureProcessing
 			camTempCode = (Byte)(camTempC - 25);
 
 			charLabel[0] = ConvertValueToLabelCharacter(calDataVersion);
-			charLabel[1] = ConvertValueToLabelCharacter(yearNum);
+			charLabel[1] = ConvertValueToLabelCharacter(dayNum);
 			charLabel[2] = ConvertValueToLabelCharacter(monthNum);
-			charLabel[3] = ConvertValueToLabelCharacter(dayNum);
+			charLabel[3] = ConvertValueToLabelCharacter(yearNum);
 			charLabel[4] = ConvertValueToLabelCharacter(rangeCode);
 			charLabel[5] = ConvertValueToLabelCharacter(lensCode);
 			charLabel[6] = ConvertValueToLabelCharacter(filterCode);

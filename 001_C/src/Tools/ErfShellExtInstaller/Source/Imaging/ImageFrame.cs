@@ -65,6 +65,9 @@ namespace DalneTec.Common.Imaging
             this.ThermocoupleStatus = other.ThermocoupleStatus;
             this.AmbientAlarm = other.AmbientAlarm;
             this.FrameRate = other.FrameRate;
+            this.DisplayUnits = other.DisplayUnits;
+            this.Offset = other.Offset;
+            this.IsRelativeValues = other.IsRelativeValues;
             this.FrameData = new FrameData(other.FrameData);
         }
 

@@ -11,7 +11,7 @@ namespace DalneTec.Common.Roi
         private bool _isEnabled = true;
         public string GroupId { get; set; }
         public string Name { get; set; }
-        public List<AvailableRois> AvailableRoisList { get; set; }
+        public List<AvailableRois> AvailableRoisList { get; set; } = new List<AvailableRois>();
         public bool IsEnabled
         {
             get { return _isEnabled; }

@@ -21,12 +21,12 @@ namespace DalneTec.Common.Recording
             var extension = Path.GetExtension(filePath);
             try
             {
-                if (".erfx".Equals(extension, StringComparison.InvariantCulture) ||
-                    ".imgx".Equals(extension, StringComparison.InvariantCulture))
+                if (".erfx".Equals(extension, StringComparison.InvariantCultureIgnoreCase) ||
+                    ".imgx".Equals(extension, StringComparison.InvariantCultureIgnoreCase))
                     return new ErfxReader(filePath);
-                if (".erf".Equals(extension, StringComparison.InvariantCulture))
+                if (".erf".Equals(extension, StringComparison.InvariantCultureIgnoreCase))
                     return new LipsErfReader(filePath);
-                if (".img".Equals(extension, StringComparison.InvariantCulture))
+                if (".img".Equals(extension, StringComparison.InvariantCultureIgnoreCase))
                     return new LipsImgReader(filePath);
                 throw new NotSupportedException("File format with extension " + extension + " not supported.");
             }
