@@ -346,7 +346,7 @@ public partial class ImageProTcpServer : TcpProcessor
                                     }
 
                                     sb.Append(',');
-                                    sb.Append(TemperatureConverter.ConvertValue((double)pixelValue / 10, TemperatureUnits.DeciKelvin, currentUnit).ToString(CultureInfo.InvariantCulture));
+                                    sb.Append(TemperatureConverter.ConvertValue((double)pixelValue, TemperatureUnits.DeciKelvin, currentUnit).ToString(CultureInfo.InvariantCulture));
                                 }
                             }
 
