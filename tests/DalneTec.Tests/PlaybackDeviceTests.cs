@@ -25,10 +25,10 @@ namespace DalneTec.Tests
         /// <summary>Frame i holds raw Raw340C + i everywhere, so each frame can be told apart by its raw values.</summary>
         private static ushort RawOf(int frameIndex) => (ushort)(Raw340C + frameIndex);
 
-        private static string WriteRecording()
+        private static string WriteRecording(int frameCount = FrameCount)
         {
             var path = TempPath(".erfx");
-            var frames = Enumerable.Range(0, FrameCount).Select(i => Enumerable.Repeat(RawOf(i), 6).ToArray()).ToArray();
+            var frames = Enumerable.Range(0, frameCount).Select(i => Enumerable.Repeat(RawOf(i), 6).ToArray()).ToArray();
             WriteErfxV8(path, ArcHeader(3, 2, 7.5), frames);
             return path;
         }
@@ -47,13 +47,13 @@ namespace DalneTec.Tests
             return (device, tags);
         }
 
-        private static PlaybackDevice LoadedDevice(out TagStore tags)
+        private static PlaybackDevice LoadedDevice(out TagStore tags, int frameCount = FrameCount)
         {
             var (device, store) = CreateDevice();
             tags = store;
             using var initialized = new ManualResetEventSlim();
             device.InitializationCompleted += (s, e) => initialized.Set();
-            Assert.True(device.LoadFile(WriteRecording()));
+            Assert.True(device.LoadFile(WriteRecording(frameCount)));
             Assert.True(initialized.Wait(Patience));
             return device;
         }
@@ -204,6 +204,33 @@ namespace DalneTec.Tests
 
             Assert.True(device.IsPaused);
             Assert.Contains(FrameCount - 1, positions);
+            device.Disconnect();
+        }
+
+        [Fact]
+        public void ChangingTheSpeedWhilePlayingGoesOnFromTheCurrentFrame()
+        {
+            var device = LoadedDevice(out _, 200);
+            var positions = new ConcurrentQueue<int>();
+            using var reached = new ManualResetEventSlim();
+            device.FramePositionChanged += (s, e) =>
+            {
+                positions.Enqueue(e.FrameIndex);
+                if (e.FrameIndex >= 12)
+                {
+                    reached.Set();
+                }
+            };
+
+            device.Play();
+            Assert.True(reached.Wait(Patience));
+            int before = device.CurrentFrameIndex;
+            positions.Clear();
+            device.PlaybackSpeed = 4.0;
+            WaitForFrame(device, f => positions.Count > 0);
+
+            // At 7.5 fps, 4x the time played so far would put it past frame 48 at once.
+            Assert.InRange(positions.First(), before, before + 12);
             device.Disconnect();
         }
 

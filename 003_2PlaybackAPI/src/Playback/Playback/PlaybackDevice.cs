@@ -105,7 +105,20 @@ public class PlaybackDevice : CameraBase, IPlaybackDevice
     public double PlaybackSpeed
     {
         get => _playbackSpeed;
-        set => _playbackSpeed = Math.Clamp(value, 0.25, 4.0);
+        set
+        {
+            lock (_playbackLock)
+            {
+                _playbackSpeed = Math.Clamp(value, 0.25, 4.0);
+
+                // Re-anchor timing so the new speed applies from the current position on.
+                if (!_isPaused)
+                {
+                    _playbackStartTime = GetNowSeconds();
+                    _startFrameIndex = CurrentFrameIndex;
+                }
+            }
+        }
     }
     public bool IsLooping 
     { 
@@ -614,9 +627,9 @@ public class PlaybackDevice : CameraBase, IPlaybackDevice
             await Task.Run(() =>
             {
                 ct.ThrowIfCancellationRequested();
-                InitTemperatureCorrection();
-                ct.ThrowIfCancellationRequested();
                 UpdateCameraState();
+                ct.ThrowIfCancellationRequested();
+                InitTemperatureCorrection();
                 ct.ThrowIfCancellationRequested();
                 RefreshDeviceStateForLoadedFile();
             }, ct).ConfigureAwait(false);
