@@ -74,7 +74,7 @@ namespace DalneTec.Common.Recording
 
         private int _imageFrameSize;
 
-        private int _headerSize = 128;
+        private int _headerSize = HeaderLength;
 
         private int _unusedValue;
 
@@ -177,8 +177,8 @@ namespace DalneTec.Common.Recording
         {
             try
             {
-                byte[] imgFileBuffer = new byte[128];
-                _fileStream.Read(imgFileBuffer, 0, 128);
+                byte[] imgFileBuffer = new byte[HeaderLength];
+                _fileStream.Read(imgFileBuffer, 0, HeaderLength);
                 ImageFileHeader header = new ImageFileHeader();
                 _headerASCII = Encoding.UTF8.GetString(imgFileBuffer, 0, 4);
                 switch (_headerASCII)
@@ -207,20 +207,18 @@ namespace DalneTec.Common.Recording
                 _headerVersion = imgFileBuffer[32];
                 byte rangeLen = imgFileBuffer[33];
                 string rangeLabel = Encoding.UTF8.GetString(imgFileBuffer, 34, rangeLen);
-                string[] rangeArray = null;
-                rangeArray = rangeLabel.Split('/');
-                if (rangeArray != null && rangeArray.Length > 1)
+                string[] rangeArray = rangeLabel.Split('/');
+                if (rangeArray.Length > 1)
                 {
                     TRangeMin = Convert.ToInt32(rangeArray[0]);
                     TRangeMax = Convert.ToInt32(rangeArray[1]);
                 }
-                byte calirationLabelLen = imgFileBuffer[34 + rangeLen];
-                string calibrationLabel = Encoding.UTF8.GetString(imgFileBuffer, 34 + rangeLen + 1, calirationLabelLen);
+                byte calibrationLabelLen = imgFileBuffer[34 + rangeLen];
+                string calibrationLabel = Encoding.UTF8.GetString(imgFileBuffer, 34 + rangeLen + 1, calibrationLabelLen);
                 if (_cameraType == Cameras.ARC)
                 {
-                    string[] calArray = null;
-                    calArray = calibrationLabel.Split('/');
-                    if (calArray != null && calArray.Length > 1 && Convert.ToInt32(calArray[0], CultureInfo.InvariantCulture) < 81)
+                    string[] calArray = calibrationLabel.Split('/');
+                    if (calArray.Length > 1 && Convert.ToInt32(calArray[0], CultureInfo.InvariantCulture) < 81)
                     {
                         _cameraType = Cameras.FTIEA;
                     }
@@ -246,7 +244,7 @@ namespace DalneTec.Common.Recording
                         break;
                 }
                 header.CameraType = _cameraType;
-                int offset = 34 + rangeLen + 1 + calirationLabelLen;
+                int offset = 34 + rangeLen + 1 + calibrationLabelLen;
                 int t2MinTemp = BitConverter.ToInt32(imgFileBuffer, offset);
                 offset += 4;
                 int t2MaxTemp = BitConverter.ToInt32(imgFileBuffer, offset);
@@ -319,7 +317,7 @@ namespace DalneTec.Common.Recording
                 header.ImageHeight = (ushort)(_imageHeight - 1);
                 header.FrameRate = frameRate;
                 _correction = TemperatureCorrectionFactory.GetTemperatureCorrectionInstance(CameraType, header.CalLabel1, header.CalLabel2, _imageWidth, _imageHeight - 1);
-                _correction.SetRawInputModifiers(1.0, (double)(int)header.WindowTransmission / 1000.0, false, 0.0);
+                _correction.SetRawInputModifiers(1.0, header.WindowTransmission / 1000.0, false, 0.0);
                 header.CameraMinTempC = (short)TRangeMin;
                 header.CameraMaxTempC = (short)TRangeMax;
                 double paletteMinTemp = 0.0;
@@ -341,7 +339,7 @@ namespace DalneTec.Common.Recording
                 string appName = Application.Current?.ToString() ?? "";
                 if (appName == "ImageProSDS.App")
                 {
-                    long settingHeaderSource = _headerSize + (long)_frameCount * (long)_imageSize;
+                    long settingHeaderSource = _headerSize + (long)_frameCount * _imageSize;
                     long fileLength = _fileStream.Length;
                     if (fileLength > settingHeaderSource && fileLength - settingHeaderSource > 1000)
                     {
@@ -389,11 +387,11 @@ namespace DalneTec.Common.Recording
                 {
                     LIPSSDSSettingsAndData config = new LIPSSDSSettingsAndData();
                     int sdsVersion = imgFileBuffer[index++];
-                    int T1 = (config.T1 = BitConverter.ToInt32(imgFileBuffer, index));
+                    config.T1 = BitConverter.ToInt32(imgFileBuffer, index);
                     index += 4;
-                    int t2 = (config.T2 = BitConverter.ToInt32(imgFileBuffer, index));
+                    config.T2 = BitConverter.ToInt32(imgFileBuffer, index);
                     index += 4;
-                    int alarmThreshold = (config.AlarmThreshold = BitConverter.ToInt32(imgFileBuffer, index));
+                    config.AlarmThreshold = BitConverter.ToInt32(imgFileBuffer, index);
                     index += 8;
                     _ = BitConverter.ToInt32(imgFileBuffer, index);
                     index += 4;
@@ -408,7 +406,7 @@ namespace DalneTec.Common.Recording
                     Rect detectionArea = new Rect
                     {
                         Location = new Point(detectionOffsetX, detectionOffsetY),
-                        Size = new Size((double)(ImageWidth - detectionOffsetWidth - detectionOffsetX), (double)(ImageHeight - detectionOffsetHeight - detectionOffsetY))
+                        Size = new Size(ImageWidth - detectionOffsetWidth - detectionOffsetX, ImageHeight - detectionOffsetHeight - detectionOffsetY)
                     };
                     config.DetectionArea = detectionArea;
                     /*pass rail center location x and y. 2 ints*/
@@ -628,7 +626,7 @@ namespace DalneTec.Common.Recording
                     index += 2;
                     if (detailedCount > 0)
                     {
-                        double step = (double)_frameCount / (double)detailedCount;
+                        double step = (double)_frameCount / detailedCount;
                         double loopCount = 0.0;
                         int avgIncrement = 0;
                         SDSTimeGraphElement el = null;
@@ -645,10 +643,10 @@ namespace DalneTec.Common.Recording
                                 avgIncrement++;
                             }
                             el = new SDSTimeGraphElement();
-                            long timestampTicks = BitConverter.ToInt64(imgFileBuffer, index);
+                            long timestampSeconds = BitConverter.ToInt64(imgFileBuffer, index);
                             index += 8;
-                            long timestampDoubleTicks = timestampTicks * 10000000 + 621355968000000000;
-                            DateTime timestampDate = new DateTime(timestampDoubleTicks);
+                            long timestampTicks = timestampSeconds * TimeSpan.TicksPerSecond + DateTime.UnixEpoch.Ticks;
+                            DateTime timestampDate = new DateTime(timestampTicks);
                             /*Frame Id?*/
                             _ = BitConverter.ToInt32(imgFileBuffer, index);
                             index += 4;
@@ -684,17 +682,16 @@ namespace DalneTec.Common.Recording
                             }
                             int userValueArrayElementCount = imgFileBuffer[index];
                             index += 2;
-                            string[] uservaluearray = new string[userValueArrayElementCount];
+                            string[] userValueArray = new string[userValueArrayElementCount];
                             if (userValueArrayElementCount > 0)
                             {
                                 for (int k = 0; k < userValueArrayElementCount; k++)
                                 {
-                                    int uservaluechar = imgFileBuffer[index++];
-                                    string uuss = Encoding.UTF8.GetString(imgFileBuffer, index, uservaluechar);
-                                    uservaluearray[k] = uuss;
-                                    index += uservaluechar;
+                                    int userValueLength = imgFileBuffer[index++];
+                                    userValueArray[k] = Encoding.UTF8.GetString(imgFileBuffer, index, userValueLength);
+                                    index += userValueLength;
                                 }
-                                el.UserValueArr = uservaluearray;
+                                el.UserValueArr = userValueArray;
                             }
                             index += 6;
                             config.SDSTimeGraphElementList.Add(el);
@@ -1252,8 +1249,8 @@ namespace DalneTec.Common.Recording
             frame.MetaData.CameraMinTempC = _header.CameraMinTempC;
             frame.MetaData.CameraMaxTempC = _header.CameraMaxTempC;
             int offset = 16;
-            long headerDestination = _headerSize + (long)frameIndex * (long)_imageSize;
-            _fileStream.Seek(headerDestination, SeekOrigin.Begin);
+            long framePosition = _headerSize + (long)frameIndex * _imageSize;
+            _fileStream.Seek(framePosition, SeekOrigin.Begin);
             if (_image == null)
             {
                 throw new ArgumentNullException("_image");
@@ -1290,7 +1287,7 @@ namespace DalneTec.Common.Recording
                 /*hardcoded 1.00 Set to 0xFFFFFFFF / TM_INVALID if not set*/
                 float emissivityForPalette = BitConverter.ToSingle(_image, offset);
                 offset += 4;
-                float tempe_f = BitConverter.ToSingle(_image, offset);
+                float ambientTempC = BitConverter.ToSingle(_image, offset);
                 offset += 4;
                 if (emissivityForPalette >= 0.1f && emissivityForPalette <= 1f)
                 {
@@ -1306,7 +1303,7 @@ namespace DalneTec.Common.Recording
                     emissivityForPalette = 1f;
                     frame.MetaData.Emissivity = 1.0;
                 }
-                frame.AmbientC = tempe_f;
+                frame.AmbientC = ambientTempC;
                 /*ArduinoTimeStamp*/
                 _ = BitConverter.ToInt32(_image, offset);
                 offset += 4;
@@ -1395,7 +1392,7 @@ namespace DalneTec.Common.Recording
                 ushort[] brightnessArray = new ushort[imgLen];
                 ushort[] temperatureValueArray = new ushort[imgLen];
                 ushort maxIdxUintRaw = 0;
-                ushort minIdxUintRaw = 65535;
+                ushort minIdxUintRaw = ushort.MaxValue;
                 float maxTempFloat = float.MinValue;
                 int maxIdx = int.MinValue;
                 float minTempFloat = float.MaxValue;
@@ -1417,9 +1414,9 @@ namespace DalneTec.Common.Recording
                             maxIdxUintRaw = brightnessArray[j];
                             maxIdx = j;
                         }
-                        ushort tempe_ushort = _b2tLUT[brightnessArray[j]];
-                        temperatureValueArray[j] = tempe_ushort;
-                        sumTemps += tempe_ushort;
+                        ushort temperaturedK = _b2tLUT[brightnessArray[j]];
+                        temperatureValueArray[j] = temperaturedK;
+                        sumTemps += temperaturedK;
                     }
                     minTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[minIdxUintRaw], false);
                     avgTempFloat = TemperatureConverter.ConvertDeciKelvinToCelsius((int)(sumTemps / (ulong)imgLen), false);
@@ -1427,26 +1424,26 @@ namespace DalneTec.Common.Recording
                 }
                 else
                 {
-                    for (int i2 = 0; i2 < imgLen; i2++)
+                    for (int j = 0; j < imgLen; j++)
                     {
-                        brightnessArray[i2] = _convertedImage[i2];
-                        if (brightnessArray[i2] < minIdxUintRaw)
+                        brightnessArray[j] = _convertedImage[j];
+                        if (brightnessArray[j] < minIdxUintRaw)
                         {
-                            minIdxUintRaw = brightnessArray[i2];
-                            minIdx = i2;
+                            minIdxUintRaw = brightnessArray[j];
+                            minIdx = j;
                         }
-                        if (brightnessArray[i2] > maxIdxUintRaw)
+                        if (brightnessArray[j] > maxIdxUintRaw)
                         {
-                            maxIdxUintRaw = brightnessArray[i2];
-                            maxIdx = i2;
+                            maxIdxUintRaw = brightnessArray[j];
+                            maxIdx = j;
                         }
-                        ushort tempe_ushort2 = brightnessArray[i2];
-                        temperatureValueArray[i2] = (ushort)(tempe_ushort2 + 2731);
-                        sumTemps += tempe_ushort2;
+                        ushort temperaturedC = brightnessArray[j];
+                        temperatureValueArray[j] = (ushort)(temperaturedC + 2731);
+                        sumTemps += temperaturedC;
                     }
-                    minTempFloat = (float)(int)minIdxUintRaw / 10f;
-                    avgTempFloat = (float)sumTemps / 10f / (float)imgLen;
-                    maxTempFloat = (float)(int)maxIdxUintRaw / 10f;
+                    minTempFloat = minIdxUintRaw / 10f;
+                    avgTempFloat = (float)sumTemps / 10f / imgLen;
+                    maxTempFloat = maxIdxUintRaw / 10f;
                 }
                 frame.MetaData.OnCameraEmissivity = emissivityForPalette;
                 frame.MetaData.OnCameraBgTemperatureC = Header.OnCameraBgTempC;

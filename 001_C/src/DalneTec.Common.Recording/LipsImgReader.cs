@@ -153,15 +153,15 @@ namespace DalneTec.Common.Recording
           _metaData.PaletteSettings.PaletteRangeMinC = Convert.ToInt32(rangeMin);
           _metaData.PaletteSettings.PaletteRangeMaxC = Convert.ToInt32(rangeMax);
           pos += 8;
-          string str1;
-          pos = DeserialiseCStringValueFromArray(_imgFileBuffer, pos, out str1);
-          imageFileHeader.CalLabel1 = str1;
-          string str2;
-          pos = DeserialiseCStringValueFromArray(_imgFileBuffer, pos, out str2);
-          imageFileHeader.CalLabel2 = str2;
+          string calLabel1;
+          pos = DeserialiseCStringValueFromArray(_imgFileBuffer, pos, out calLabel1);
+          imageFileHeader.CalLabel1 = calLabel1;
+          string calLabel2;
+          pos = DeserialiseCStringValueFromArray(_imgFileBuffer, pos, out calLabel2);
+          imageFileHeader.CalLabel2 = calLabel2;
           if (_headerASCII == "FTID")
           {
-            if (str2.Substring(0, 2) == "81")
+            if (calLabel2.Substring(0, 2) == "81")
               _cameraType = Cameras.ARC;
             else
               _cameraType = Cameras.FTIEA;
@@ -255,23 +255,23 @@ namespace DalneTec.Common.Recording
             pos += 4;
             TRangeMax = BitConverter.ToInt32(_imgFileBuffer, pos);
             pos += 4;
-            int calParam1 = BitConverter.ToInt32(_imgFileBuffer, pos);
+            int analog1OutPolarity = BitConverter.ToInt32(_imgFileBuffer, pos);
             pos += 4;
-            int calParam2 = BitConverter.ToInt32(_imgFileBuffer, pos);
+            int analog2OutPolarity = BitConverter.ToInt32(_imgFileBuffer, pos);
             pos += 4;
-            int calParam3 = BitConverter.ToInt32(_imgFileBuffer, pos);
+            int lensId = BitConverter.ToInt32(_imgFileBuffer, pos);
             pos += 4;
-            float calParam4 = BitConverter.ToSingle(_imgFileBuffer, pos);
+            float distCalSlope = BitConverter.ToSingle(_imgFileBuffer, pos);
             pos += 4;
-            int calParam5 = BitConverter.ToInt32(_imgFileBuffer, pos);
+            int fiSlope = BitConverter.ToInt32(_imgFileBuffer, pos);
             pos += 4;
             pos += 4;
-            int calParam6 = BitConverter.ToInt32(_imgFileBuffer, pos);
+            int distCalIntercept = BitConverter.ToInt32(_imgFileBuffer, pos);
             pos += 4;
-            float calParam7 = BitConverter.ToSingle(_imgFileBuffer, pos);
+            float cameraSwCalTemp = BitConverter.ToSingle(_imgFileBuffer, pos);
             pos += 4;
             var ftie1000CalibrationLabelParser = new Ftie1000CalibrationLabelParser();
-            string calLabel2 = ftie1000CalibrationLabelParser.CreateCalibrationLabel(labelType, calLabel, calParam5, calParam1, TRangeMin, TRangeMax, calParam7, calParam2, calParam3, calParam6, calParam4);
+            string calLabel2 = ftie1000CalibrationLabelParser.CreateCalibrationLabel(labelType, calLabel, fiSlope, analog1OutPolarity, TRangeMin, TRangeMax, cameraSwCalTemp, analog2OutPolarity, lensId, distCalIntercept, distCalSlope);
             imageFileHeader.CalLabel2 = calLabel2;
             pos += 4;
             if (calibrationVersion > 1)
@@ -378,7 +378,7 @@ namespace DalneTec.Common.Recording
         for (int index = 0; index < length; ++index)
         {
           image[index] = _convertedImage[index];
-          if (image[index] < (uint)imgMinRaw)
+          if (image[index] < imgMinRaw)
           {
             imgMinRaw = image[index];
             imgMinIndex = index;
@@ -388,9 +388,9 @@ namespace DalneTec.Common.Recording
             imgMaxRaw = image[index];
             imgMaxIndex = index;
           }
-          ushort num = _b2tLUT[image[index]];
-          tempImage[index] = num;
-          tempSum += num;
+          ushort temperaturedK = _b2tLUT[image[index]];
+          tempImage[index] = temperaturedK;
+          tempSum += temperaturedK;
         }
         imgMin = TemperatureConverter.ConvertDeciKelvinToCelsius(_b2tLUT[imgMinRaw], false);
         imgMean = TemperatureConverter.ConvertDeciKelvinToCelsius((int)(tempSum / length), false);
@@ -401,7 +401,7 @@ namespace DalneTec.Common.Recording
         for (int index = 0; index < length; ++index)
         {
           image[index] = _convertedImage[index];
-          if (image[index] < (uint)imgMinRaw)
+          if (image[index] < imgMinRaw)
           {
             imgMinRaw = image[index];
             imgMinIndex = index;
@@ -411,9 +411,9 @@ namespace DalneTec.Common.Recording
             imgMaxRaw = image[index];
             imgMaxIndex = index;
           }
-          ushort num = image[index];
-          tempImage[index] = (ushort)(num + 2731);
-          tempSum += num;
+          ushort temperaturedC = image[index];
+          tempImage[index] = (ushort)(temperaturedC + 2731);
+          tempSum += temperaturedC;
         }
         imgMin = imgMinRaw / 10f;
         imgMean = (float)tempSum / 10f / length;
@@ -432,14 +432,14 @@ namespace DalneTec.Common.Recording
     private static int DeserialiseCStringValueFromArray(byte[] array, int index, out string value)
     {
       value = "";
-      int num = array[index];
+      int utfValueLen = array[index];
       ++index;
-      if (num > 0)
+      if (utfValueLen > 0)
       {
-        if (index < 0 || num > array.Length - index)
+        if (index < 0 || utfValueLen > array.Length - index)
           throw new InvalidDataException("String length exceeds file length");
-        value = Encoding.UTF8.GetString(array, index, num);
-        index += num;
+        value = Encoding.UTF8.GetString(array, index, utfValueLen);
+        index += utfValueLen;
       }
       return index;
     }
