@@ -1,4 +1,5 @@
 using System;
+using DalneTec.Common.Constant;
 using DalneTec.Common.Enumerations;
 using TemperatureConverter = DalneTec.Common.TemperatureProcessing.TemperatureConverter;
 using DalneTec.Common.TemperatureProcessing.TemperatureCorrections;
@@ -32,7 +33,7 @@ namespace DalneTec.Common.Imaging
         {
             _correction = correction;
             
-            _b2tLUT = new ushort[65536];
+            _b2tLUT = new ushort[Constants.B2TLUT_SIZE];
 
             _lutEmissivity = emissivity;
             _lutBgTempC = backgroundTemperatureC;
@@ -99,7 +100,7 @@ namespace DalneTec.Common.Imaging
         {
             lock (_lock)
             {
-                Buffer.BlockCopy(_b2tLUT, 0, lut, 0, 65536 * 2);
+                Buffer.BlockCopy(_b2tLUT, 0, lut, 0, Constants.B2TLUT_SIZE * sizeof(ushort));
             }
         }
         
@@ -116,7 +117,7 @@ namespace DalneTec.Common.Imaging
 
         public int GetRawFromTemperature(float temperatureC)
         {
-            var temperaturedK = (ushort)TemperatureConverter.ConvertCelsiusToDeciKelvin(temperatureC);
+            var temperaturedK = TemperatureConverter.ConvertCelsiusToDeciKelvin(temperatureC);
             for (int i = 0; i < _b2tLUT.Length; ++i)
             {
                 if (temperaturedK < _b2tLUT[i])
@@ -191,7 +192,7 @@ namespace DalneTec.Common.Imaging
 
             lock (this._lock)
             {
-                for (int i = 0; i < 65536; ++i)
+                for (int i = 0; i < Constants.B2TLUT_SIZE; ++i)
                 {
                     _b2tLUT[i] = _correction.RawToTemperaturedK(i, _lutEmissivity, backgroundTempDeciK, _lutBgMode, cameraTempDeciK);
                 }

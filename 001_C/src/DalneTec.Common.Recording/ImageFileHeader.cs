@@ -87,7 +87,7 @@ namespace DalneTec.Common.Recording
         {
             switch (FileVersion)
             {
-                case 8:
+                case HeaderFileVersion:
                     return HeaderStructV8.ToBytes(this);
                 case 9:
                     return HeaderStructV9.ToBytes(this);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using DalneTec.Common.Constant;
 using DalneTec.Common.Enumerations;
 
 namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
@@ -154,9 +155,9 @@ namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
 
         public void PopulateLookupTableRawToTemperaturedK(ref ushort[] table, double emissivity, double cameraTempdK, double bgTempdK = 0, BackgroundMode backgroundMode = BackgroundMode.Off)
         {
-            if (table == null || table.Length != (Int16.MaxValue << 1) + 2)
+            if (table == null || table.Length != Constants.B2TLUT_SIZE)
             {
-                table = new UInt16[0xFFFF + 1];
+                table = new UInt16[Constants.B2TLUT_SIZE];
             }
 
             for (int rawValue = 0; rawValue < table.Length; rawValue++)

@@ -13,7 +13,7 @@ namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
         protected override double[] ScaleshapeTable { get { return MASTER_SCALE_SHAPE; } }
 
         public WDRBorescopeTemperatureCorrection()
-            : base(TemperatureConverter.ConvertCelsiusToDeciKelvin(MASTER_SCALE_SHAPE_MIN_C), TemperatureConverter.ConvertCelsiusToDeciKelvin(MASTER_SCALE_SHAPE_MAX_C), 100)
+            : base(TemperatureConverter.ConvertCelsiusToDeciKelvin(MASTER_SCALE_SHAPE_MIN_C), TemperatureConverter.ConvertCelsiusToDeciKelvin(MASTER_SCALE_SHAPE_MAX_C), MasterScaleShapeStepC * 10)
         { }
 
         internal override double RawToBrightness(int rawValue)

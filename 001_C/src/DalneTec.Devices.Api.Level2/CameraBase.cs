@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using DalneTec.Common;
+using DalneTec.Common.Constant;
 using DalneTec.Common.Enumerations;
 using DalneTec.Common.Imaging;
 using DalneTec.Common.TemperatureProcessing.TemperatureCorrections;
@@ -28,7 +29,7 @@ namespace DalneTec.Devices.Api.Level2
         protected CameraFeatureFlags _cameraFeatures;
         protected TemperatureCorrection _temperatureCorrection;
         protected TemperatureLUT _frameLUT;
-        protected ushort[] _lutBuffer = new ushort[65536];
+        protected ushort[] _lutBuffer = new ushort[Constants.B2TLUT_SIZE];
         protected volatile bool _isStreaming;
         protected ImageFrame _currentFrame;
 
