@@ -68,7 +68,7 @@ namespace DalneTec.Common.Imaging
         public float BgTempC { get; set; }
 
         public float RocTemperatureCpS { get; set; }
-        public DalneTec.Common.Enumerations.AlarmStatus RocAlarmStatus { get; set; }
+        public AlarmStatus RocAlarmStatus { get; set; }
         public float AutoPaletteMinC { get; set; }
         public float AutoPaletteMaxC { get; set; }
 

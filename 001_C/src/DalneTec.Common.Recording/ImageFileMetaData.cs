@@ -65,10 +65,10 @@ namespace DalneTec.Common.Recording
                     return null;
                 }
 
-                var paletteSettings = DeviceConfiguration.FromXml(xSettings.Element("Device"));
-                var settings = PaletteSettings.FromXml(xSettings.Element("PaletteSettings"));
+                var deviceConfiguration = DeviceConfiguration.FromXml(xSettings.Element("Device"));
+                var paletteSettings = PaletteSettings.FromXml(xSettings.Element("PaletteSettings"));
                 var applicationMetaData = ApplicationMetaData.FromXml(xSettings.Element("ApplicationMetaData"));
-                return new ImageFileMetaData(paletteSettings, settings, applicationMetaData);
+                return new ImageFileMetaData(deviceConfiguration, paletteSettings, applicationMetaData);
             }
             catch (Exception exception)
             {

@@ -41,7 +41,7 @@ namespace DalneTec.Common.Recording
         _correction = TemperatureCorrectionFactory.GetTemperatureCorrectionInstance(header.CameraType, 
             header.CalLabel1, header.CalLabel2, header.ImageWidth, header.ImageHeight);
 
-        if (header.FileVersion < 8)
+        if (header.FileVersion < ImageFileHeader.HeaderFileVersion)
         {
           if (header.CameraType == Cameras.ARCBorescope)
           {
@@ -98,7 +98,7 @@ namespace DalneTec.Common.Recording
           }
         }
 
-        if (header.FileVersion < 8 && header.CameraType == Cameras.ARCBorescope)
+        if (header.FileVersion < ImageFileHeader.HeaderFileVersion && header.CameraType == Cameras.ARCBorescope)
         {
           header.OnCameraEmissivity = frame.MetaData.Emissivity;
           header.OnCameraBgMode = BackgroundMode.Off;
@@ -176,7 +176,7 @@ namespace DalneTec.Common.Recording
       switch (header.FileVersion)
       {
         case 0:
-          header.FrameRate = Math.Round((double)(reader.ReadUInt16() / 100f), 2);
+          header.FrameRate = Math.Round(reader.ReadUInt16() / 100f, 2);
           header.CalLabel1 = Encoding.ASCII.GetString(reader.ReadBytes(32)).TrimEnd();
           header.CalLabel2 = Encoding.ASCII.GetString(reader.ReadBytes(32)).TrimEnd();
           header.HeaderSize = 78;
@@ -185,7 +185,7 @@ namespace DalneTec.Common.Recording
           _frameMetaSize = header.FrameMetaDataSize;
           break;
         case 1:
-          header.FrameRate = Math.Round((double)(reader.ReadUInt16() / 100f), 2);
+          header.FrameRate = Math.Round(reader.ReadUInt16() / 100f, 2);
           header.CalLabel1 = Encoding.ASCII.GetString(reader.ReadBytes(32)).TrimEnd();
           header.CalLabel2 = Encoding.ASCII.GetString(reader.ReadBytes(32)).TrimEnd();
           header.HeaderSize = 81;
@@ -194,7 +194,7 @@ namespace DalneTec.Common.Recording
           _frameMetaSize = header.FrameMetaDataSize;
           break;
         case 2:
-          header.FrameRate = Math.Round((double)(reader.ReadUInt16() / 100f), 2);
+          header.FrameRate = Math.Round(reader.ReadUInt16() / 100f, 2);
           header.CalLabel1 = Encoding.ASCII.GetString(reader.ReadBytes(96)).TrimEnd();
           header.CalLabel2 = Encoding.ASCII.GetString(reader.ReadBytes(96)).TrimEnd();
           header.HeaderSize = 209;
@@ -204,7 +204,7 @@ namespace DalneTec.Common.Recording
           break;
         case 3:
         case 4:
-          header.FrameRate = Math.Round((double)(reader.ReadUInt16() / 100f), 2);
+          header.FrameRate = Math.Round(reader.ReadUInt16() / 100f, 2);
           header.CalLabel1 = Encoding.ASCII.GetString(reader.ReadBytes(96)).TrimEnd();
           header.CalLabel2 = Encoding.ASCII.GetString(reader.ReadBytes(96)).TrimEnd();
           header.HeaderSize = 217;
@@ -214,7 +214,7 @@ namespace DalneTec.Common.Recording
           header.MetaDataPos = reader.ReadInt64();
           break;
         case 5:
-          header.FrameRate = Math.Round((double)(reader.ReadUInt16() / 100f), 2);
+          header.FrameRate = Math.Round(reader.ReadUInt16() / 100f, 2);
           header.CalLabel1 = Encoding.ASCII.GetString(reader.ReadBytes(120)).TrimEnd();
           header.CalLabel2 = Encoding.ASCII.GetString(reader.ReadBytes(120)).TrimEnd();
           header.HeaderSize = 265;
@@ -224,7 +224,7 @@ namespace DalneTec.Common.Recording
           header.MetaDataPos = reader.ReadInt64();
           break;
         case 6:
-          header.FrameRate = Math.Round((double)(reader.ReadUInt16() / 100f), 2);
+          header.FrameRate = Math.Round(reader.ReadUInt16() / 100f, 2);
           header.CalLabel1 = Encoding.ASCII.GetString(reader.ReadBytes(120)).TrimEnd();
           header.CalLabel2 = Encoding.ASCII.GetString(reader.ReadBytes(120)).TrimEnd();
           header.HeaderSize = 285;

@@ -37,8 +37,7 @@ namespace DalneTec.Common.Recording
                 return;
             }
 
-            var frameTable = BuildFrameTable(reader, header);
-            _frameTable = frameTable;
+            _frameTable = BuildFrameTable(reader, header);
             FrameCount = _frameTable.Length;
             InitBuffers(header);
         }
@@ -132,7 +131,7 @@ namespace DalneTec.Common.Recording
                 case 0:
                 {
                     // Key Frame
-                    var outputData = LZ4Codec.Decode(_readBuffer.AsSpan(0, frameFileInfo.FrameDataLength), MemoryMarshal.Cast<ushort, byte>(imageFrame.FrameData.RawValues));
+                    LZ4Codec.Decode(_readBuffer.AsSpan(0, frameFileInfo.FrameDataLength), MemoryMarshal.Cast<ushort, byte>(imageFrame.FrameData.RawValues));
                     if (_keyFrameData.Length != imageFrame.FrameData.Length)
                     {
                         _keyFrameData = new ushort[imageFrame.FrameData.Length];
@@ -146,21 +145,21 @@ namespace DalneTec.Common.Recording
                     // Delta Frame Encoding
                     // Decompress the Packed Delta Frame
                     var decompressedSize = LZ4Codec.Decode(_readBuffer.AsSpan(0, frameFileInfo.FrameDataLength), _varintBuffer);
-                    var numBytes = imageFrame.FrameData.Length;
+                    var pixelCount = imageFrame.FrameData.Length;
                     ref var refKeyFrame = ref MemoryMarshal.GetReference(_keyFrameData.AsSpan());
                     ref var refFrameData = ref MemoryMarshal.GetReference(imageFrame.FrameData.RawValues.AsSpan());
                     ref var refEncoded = ref MemoryMarshal.GetReference(_varintBuffer.AsSpan());
                     var encodedIndex = 0;
-                    for (var j = 0; j < numBytes; ++j)
+                    for (var j = 0; j < pixelCount; ++j)
                     {
                         // Varint decode
                         var b = Unsafe.Add(ref refEncoded, encodedIndex++);
-                        var value = (int)b & 127;
+                        var value = b & 127;
                         var shift = 7;
                         while ((b & 128) != 0)
                         {
                             b = Unsafe.Add(ref refEncoded, encodedIndex++);
-                            value |= ((int)b & 127) << shift;
+                            value |= (b & 127) << shift;
                             shift += 7;
                         }
 
@@ -186,12 +185,12 @@ namespace DalneTec.Common.Recording
                 for (var i = 0; i < frameData.Length; ++i)
                 {
                     var b = (byte)bs.ReadByte();
-                    var value = (int)b & 127;
+                    var value = b & 127;
                     var shift = 7;
                     while ((b & 128) != 0)
                     {
                         b = (byte)bs.ReadByte();
-                        value |= ((int)b & 127) << shift;
+                        value |= (b & 127) << shift;
                         shift += 7;
                     }
 

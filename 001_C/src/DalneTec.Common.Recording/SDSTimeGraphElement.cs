@@ -57,8 +57,7 @@ namespace DalneTec.Common.Recording
 
     public override string ToString()
     {
-      string result = string.Format("{0},{1},{2},{3},{4},", TimeStamp, SteelPercent, SlagPercent, AlarmStatus, TotalSteelPercent) + string.Format("{0},{1},{2},{3},", TotalSlagPercent, WarningStatus, IsTapInProgress, DetectionAreaX) + string.Format("{0},{1},{2},{3},{4}:", DetectionAreaY, DetectionAreaWidth, TapRunTime, TapRemainingTime, UserValueArr);
-      return result;
+      return string.Format("{0},{1},{2},{3},{4},", TimeStamp, SteelPercent, SlagPercent, AlarmStatus, TotalSteelPercent) + string.Format("{0},{1},{2},{3},", TotalSlagPercent, WarningStatus, IsTapInProgress, DetectionAreaX) + string.Format("{0},{1},{2},{3},{4}:", DetectionAreaY, DetectionAreaWidth, TapRunTime, TapRemainingTime, UserValueArr);
     }
 
     private MemoryStream _stream;

@@ -123,7 +123,7 @@ namespace DalneTec.Common.Settings
                     var roiXml = disabledRoiRoot.Element("RoiConfiguration");
                     if (roiXml != null)
                     {
-                        configuration.DisabledRoiConfiguration = DalneTec.Common.Settings.RoiConfiguration.FromXml(roiXml, configuration.DeviceName);
+                        configuration.DisabledRoiConfiguration = RoiConfiguration.FromXml(roiXml, configuration.DeviceName);
                     }
                 }
 

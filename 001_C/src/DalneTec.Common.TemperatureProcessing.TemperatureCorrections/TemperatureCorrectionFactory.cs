@@ -16,11 +16,11 @@ namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
                     double dlOffset = 3000;
                     if (!string.IsNullOrEmpty(calLabel2))
                     {
-                        string[] calArray = (calLabel2).Split('/');
+                        string[] calArray = calLabel2.Split('/');
                         if (calArray.Length > 2)
                         {
                             double.TryParse(calArray[1], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dlGain);
-                            double.TryParse(((calArray.Length > 2) ? calArray[2] : string.Empty), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dlOffset);
+                            double.TryParse(calArray[2], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dlOffset);
                         }
                     }
                     tempCorrection = new ArcTemperatureCorrection(dlGain, dlOffset);
@@ -36,9 +36,9 @@ namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
                     tempCorrection = new MIR640TemperatureCorrection(mirParser.MinTempdK, mirParser.MaxTempdK, mirParser.SHCoeffs[0], mirParser.SHCoeffs[1], mirParser.SHCoeffs[2], mirParser.SHCoeffs[3]);
                     break;
                 case Cameras.LWIR640:
-                    DanuCalibrationDataParser calculator = new DanuCalibrationDataParser(cameraType);
-                    calculator.ReadCalibration(calLabel1, calLabel2);                 
-                    tempCorrection = new LWIR640TemperatureCorrection(calculator.MinTempdK, calculator.MaxTempdK, calculator.SHCoeffs[0], calculator.SHCoeffs[1], calculator.SHCoeffs[2], calculator.SHCoeffs[3]);
+                    DanuCalibrationDataParser lwirParser = new DanuCalibrationDataParser(cameraType);
+                    lwirParser.ReadCalibration(calLabel1, calLabel2);                 
+                    tempCorrection = new LWIR640TemperatureCorrection(lwirParser.MinTempdK, lwirParser.MaxTempdK, lwirParser.SHCoeffs[0], lwirParser.SHCoeffs[1], lwirParser.SHCoeffs[2], lwirParser.SHCoeffs[3]);
                     break;
                 case Cameras.NIR2K:
                 case Cameras.NIR656:

@@ -310,16 +310,16 @@ namespace DalneTec.Common.TemperatureProcessing
 			return (Byte)((nibble_2 * 16) + nibble_1);
 		}
 
-		private char ConvertValueToLabelCharacter(Byte Value)
+		private char ConvertValueToLabelCharacter(Byte value)
 		{
-			char ConvertValueToLabelCharacterRet = '0';
+			char labelCharacter = '0';
 
-			if ((Value >= 0) && (Value < CharacterRange.Length))
+			if ((value >= 0) && (value < CharacterRange.Length))
 			{
-				ConvertValueToLabelCharacterRet = CharacterRange[Value];
+				labelCharacter = CharacterRange[value];
 			}
 
-			return ConvertValueToLabelCharacterRet;
+			return labelCharacter;
 		}
 		
 		public string CreateCalibrationLabel(Byte calDataVersion, 
