@@ -1,5 +1,4 @@
 using System.Linq;
-using DalneTec.Common;
 
 namespace DalneTec.Common
 {

@@ -92,7 +92,7 @@ namespace DalneTec.Devices.Api.Level2
             Color[] color_values = null;
             if (values != null)
             {
-                color_values = new System.Drawing.Color[values.Length];
+                color_values = new Color[values.Length];
                 for (int i = 0; i < values.Length; ++i)
                 {
                     color_values[i] = ConvertToColor(values[i]);

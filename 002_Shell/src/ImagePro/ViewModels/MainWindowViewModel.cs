@@ -9,7 +9,7 @@ namespace ImagePro;
 public class MainWindowViewModel : MessageViewModel
 {
     private UserSettings _userSettings;
-    private bool _CloseWindow;
+    private bool _closeWindow;
 
     public MainWindowViewModel() : base(false)
     {
@@ -28,10 +28,10 @@ public class MainWindowViewModel : MessageViewModel
 
     public bool CloseWindow
     {
-        get => _CloseWindow;
+        get => _closeWindow;
         set
         {
-            _CloseWindow = value;
+            _closeWindow = value;
             RaisePropertyChanged(nameof(CloseWindow));
         }
     }
