@@ -26,6 +26,20 @@ namespace DalneTec.Tests
             return frame;
         }
 
+        /// <summary>True when no reader still holds the file open: on this system an open reader keeps others from locking it.</summary>
+        private static bool IsReleased(string path)
+        {
+            try
+            {
+                using var exclusive = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
         internal static bool LogHasLine(params string[] fragments)
         {
             using var stream = new FileStream(ErrorLogService.GetLogFileName(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
@@ -75,8 +89,9 @@ namespace DalneTec.Tests
             Assert.Equal(470f, last.MetaData.MeanTempC);
             Assert.Equal(32, last.MetaData.FrameWidth);
 
-            // An earlier frame after a later one, then the next frame in the file.
+            // An earlier frame after a later one; reading frame by frame starts at the first.
             Assert.All(Read(reader, 0).FrameData.DeciKValues, t => Assert.Equal(6131, t));
+            Assert.All(reader.ReadNextFrame().FrameData.DeciKValues, t => Assert.Equal(6131, t));
             Assert.All(reader.ReadNextFrame().FrameData.DeciKValues, t => Assert.Equal(7131, t));
         }
 
@@ -153,6 +168,7 @@ namespace DalneTec.Tests
             Assert.Equal(51f, second.MetaData.MeanTempC);
             Assert.Equal(11f, second.MetaData.MinTempC);
             Assert.Equal(frames[0], Read(reader, 0).FrameData.RawValues);
+            Assert.Equal(frames[0], reader.ReadNextFrame().FrameData.RawValues);
 
             var upperCase = Path.ChangeExtension(path, ".ERFX");
             File.Copy(path, upperCase);
@@ -277,14 +293,40 @@ namespace DalneTec.Tests
             WriteErfxV8(full, ArcHeader(3, 2, 25.0), new[] { Pixels(6, 1) });
             var truncated = TempPath(".erfx");
             File.WriteAllBytes(truncated, File.ReadAllBytes(full).Take(100).ToArray());
+            // Too short for its version's header, and version 8 has no legacy layout: a bad header.
             Assert.Null(ImageFileFactory.OpenRead(truncated));
-            Assert.True(LogHasLine("LandFrameReader.ReadHeader", "Exception reading LandRF file header data"));
+            Assert.True(LogHasLine("ImageFileFactory.OpenRead", "Bad Header"));
+            Assert.True(IsReleased(truncated));
+
+            var img = TempPath(".img");
+            WriteImg(img, "FTID", "", ArcLabel2, 4, Pixels(12, Raw340C), 3, 250f, 650f, 1.0f, 27f);
+            var truncatedImg = TempPath(".img");
+            File.WriteAllBytes(truncatedImg, File.ReadAllBytes(img).Take(40).ToArray());
+            Assert.Null(ImageFileFactory.OpenRead(truncatedImg));
+            Assert.True(IsReleased(truncatedImg));
 
             // An FTIE1000 recording: its calibration data is not available, so the reader refuses it.
             var ftie1000 = TempPath(".erf");
             WriteErf(ftie1000, "LERN", "600/1000", "", 32, new[] { Pixels(64, 100) }, 1.0f, 30f, 0, 0, 0);
             Assert.Null(ImageFileFactory.OpenRead(ftie1000));
             Assert.True(LogHasLine("LipsErfReader.ReadHeader", "Exception reading LIPS ERF header data"));
+            Assert.True(IsReleased(ftie1000));
+        }
+
+        [Fact]
+        public void ErfxFileStreamPositionFollowsTheBytesActuallyRead()
+        {
+            var path = TempPath(".erfx");
+            File.WriteAllBytes(path, new byte[10]);
+            using var stream = new FastFileStream(path, FileMode.Open, FileAccess.Read);
+
+            Assert.Equal(10, stream.Read(new byte[16], 0, 16));
+            Assert.Equal(-1, stream.ReadByte());
+            Assert.Equal(10, stream.Position);
+            stream.Seek(-2, SeekOrigin.Current);
+            Assert.Equal(8, stream.Position);
+            Assert.Equal(0, stream.ReadByte());
+            Assert.Equal(9, stream.Position);
         }
     }
 }

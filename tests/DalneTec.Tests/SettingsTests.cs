@@ -112,8 +112,19 @@ namespace DalneTec.Tests
             var again = RoiGroupSettings.FromXml(settings.AsXml());
             Assert.Empty(again.RoiGroupList[1].AvailableRoisList);
             Assert.Empty(again.RoiGroupList[2].AvailableRoisList);
+
+            // A group is removed by its name; deleted groups no longer report to the settings.
+            Assert.True(settings.RemoveRoiGroup(new RoiGroup { Name = "Empty" }));
+            Assert.Equal(new[] { "g1", "g3" }, settings.RoiGroupList.Select(g => g.GroupId));
             settings.DeleteAllRoiGroups();
             Assert.Empty(settings.RoiGroupList);
+            read.IsEnabled = false;
+            Assert.Single(changes);
+
+            // A group that cannot be read is left out; the others still load.
+            var malformed = XElement.Parse(Groups().AsXml().ToString());
+            malformed.Element("RoiGroups").Add(XElement.Parse("<RoiGroup><GroupId>g4</GroupId><IsEnabled>maybe</IsEnabled></RoiGroup>"));
+            Assert.Equal("g1", RoiGroupSettings.FromXml(malformed).RoiGroupList.Single().GroupId);
         }
 
         [Fact]

@@ -55,13 +55,16 @@ namespace DalneTec.Common.Imaging
         {
             if (!IsCacheValid(emissivity, backgroundTemperatureC, backgroundMode, cameraTemperatureC))
             {
-                _lutEmissivity = emissivity;
-                _lutBgTempC = backgroundTemperatureC;
-                _lutCameraTempC = cameraTemperatureC;
-                _lutBgMode = backgroundMode;
-                _baseEmissivity = _correction.RawEmissivity;
-                _baseWindow = _correction.RawWindowCorrection;
-                _baseBgTempC = _correction.RawBackgroundTemperatureC;
+                lock (_lock)
+                {
+                    _lutEmissivity = emissivity;
+                    _lutBgTempC = backgroundTemperatureC;
+                    _lutCameraTempC = cameraTemperatureC;
+                    _lutBgMode = backgroundMode;
+                    _baseEmissivity = _correction.RawEmissivity;
+                    _baseWindow = _correction.RawWindowCorrection;
+                    _baseBgTempC = _correction.RawBackgroundTemperatureC;
+                }
                 System.Threading.Tasks.Task.Factory.StartNew(UpdateLUT);
             }
         }
@@ -76,13 +79,16 @@ namespace DalneTec.Common.Imaging
         {
             if (!IsCacheValid(emissivity, backgroundTemperatureC, backgroundMode, cameraTemperatureC))
             {
-                _lutEmissivity = emissivity;
-                _lutBgTempC = backgroundTemperatureC;
-                _lutCameraTempC = cameraTemperatureC;
-                _lutBgMode = backgroundMode;
-                _baseEmissivity = _correction.RawEmissivity;
-                _baseWindow = _correction.RawWindowCorrection;
-                _baseBgTempC = _correction.RawBackgroundTemperatureC;
+                lock (_lock)
+                {
+                    _lutEmissivity = emissivity;
+                    _lutBgTempC = backgroundTemperatureC;
+                    _lutCameraTempC = cameraTemperatureC;
+                    _lutBgMode = backgroundMode;
+                    _baseEmissivity = _correction.RawEmissivity;
+                    _baseWindow = _correction.RawWindowCorrection;
+                    _baseBgTempC = _correction.RawBackgroundTemperatureC;
+                }
                 UpdateLUT();
                 return true;
             }
@@ -187,11 +193,10 @@ namespace DalneTec.Common.Imaging
         private void UpdateLUT()
         {
             // Update the LUT to the current state
-            var backgroundTempDeciK = TemperatureConverter.ConvertCelsiusToDeciKelvin(_lutBgTempC);
-            double cameraTempDeciK = TemperatureConverter.ConvertCelsiusToDeciKelvin(_lutCameraTempC);
-
             lock (this._lock)
             {
+                var backgroundTempDeciK = TemperatureConverter.ConvertCelsiusToDeciKelvin(_lutBgTempC);
+                double cameraTempDeciK = TemperatureConverter.ConvertCelsiusToDeciKelvin(_lutCameraTempC);
                 for (int i = 0; i < Constants.B2TLUT_SIZE; ++i)
                 {
                     _b2tLUT[i] = _correction.RawToTemperaturedK(i, _lutEmissivity, backgroundTempDeciK, _lutBgMode, cameraTempDeciK);

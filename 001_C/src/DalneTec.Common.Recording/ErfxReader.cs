@@ -28,39 +28,47 @@ namespace DalneTec.Common.Recording
         {
             _reader = new BinaryReader(stream);
 
-            _landFrameReader = new LandFrameReader();
-
-            // Read Header
-            Header = ReadHeader() ?? throw new Exception("Bad Header");
-
-            // Setup File info
-            if (Header.FileVersion < 9)
+            try
             {
-                // Version 1.0 of fIle format does not have a Metadata Tag location in the header,
-                // However, most of the version 1.0 files will have the Tag data at the end of the Data table
-                // therefore, the position of the Metadata is used to determine the number of frames if available
-                if (Header.FileVersion < 3 || Header.MetaDataPos == 0)
+                _landFrameReader = new LandFrameReader();
+
+                // Read Header
+                Header = ReadHeader() ?? throw new Exception("Bad Header");
+
+                // Setup File info
+                if (Header.FileVersion < 9)
                 {
-                    // For Version 1 File use file size to determine number of frame
-                    FrameCount = (int)((stream.Length - Header.HeaderSize) / (Header.ImageHeight * Header.ImageWidth * 2));
+                    // Version 1.0 of fIle format does not have a Metadata Tag location in the header,
+                    // However, most of the version 1.0 files will have the Tag data at the end of the Data table
+                    // therefore, the position of the Metadata is used to determine the number of frames if available
+                    if (Header.FileVersion < 3 || Header.MetaDataPos == 0)
+                    {
+                        // For Version 1 File use file size to determine number of frame
+                        FrameCount = (int)((stream.Length - Header.HeaderSize) / (Header.ImageHeight * Header.ImageWidth * 2));
+                    }
+                    else
+                    {
+                        // For Version 2 File use the metadata tag position
+                        FrameCount = (int)((Header.MetaDataPos - Header.HeaderSize) / (Header.ImageHeight * Header.ImageWidth * 2 + Header.FrameMetaDataSize));
+                    }
                 }
                 else
                 {
-                    // For Version 2 File use the metadata tag position
-                    FrameCount = (int)((Header.MetaDataPos - Header.HeaderSize) / (Header.ImageHeight * Header.ImageWidth * 2 + Header.FrameMetaDataSize));
+                    var compressedReader = new LandFrameReaderCompressed(_reader);
+                    FrameCount = compressedReader.FrameCount;
+                    _landFrameReader = compressedReader;
+                }
+
+                // Read additional meta data
+                if (loadMetadata)
+                {
+                    MetaData = ReadMetaData();
                 }
             }
-            else
+            catch
             {
-                var compressedReader = new LandFrameReaderCompressed(_reader);
-                FrameCount = compressedReader.FrameCount;
-                _landFrameReader = compressedReader;
-            }
-
-            // Read additional meta data
-            if (loadMetadata)
-            {
-                MetaData = ReadMetaData();
+                Dispose();
+                throw;
             }
         }
         #endregion
@@ -91,7 +99,7 @@ namespace DalneTec.Common.Recording
 		public ImageFrame ReadNextFrame()
         {
             ImageFrame frame = null;
-            ReadFrame(++_currentFrame, ref frame);
+            ReadFrame(_currentFrame++, ref frame);
             return frame;
         }
 
@@ -180,14 +188,19 @@ namespace DalneTec.Common.Recording
 
         public override int Read(byte[] array, int offset, int count)
         {
-            _position += count;
-            return base.Read(array, offset, count);
+            int bytesRead = base.Read(array, offset, count);
+            _position += bytesRead;
+            return bytesRead;
         }
 
         public override int ReadByte()
         {
-            _position++;
-            return base.ReadByte();
+            int value = base.ReadByte();
+            if (value >= 0)
+            {
+                _position++;
+            }
+            return value;
         }
     }
 

@@ -32,6 +32,8 @@ namespace DalneTec.Common.Recording
         {
           // failed to read the new header, we've got an older file
           header = LoadLegacyHeader(reader);
+          if (header == null)
+            return null;
         }
 
         _tempDataSize = header.ImageWidth * header.ImageHeight;

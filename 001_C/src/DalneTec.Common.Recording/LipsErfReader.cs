@@ -347,7 +347,7 @@ namespace DalneTec.Common.Recording
                         _fileStream.Seek(settingHeaderSource, SeekOrigin.Begin);
                         _fileStream.Read(settingBuffer, 0, (int)(fileLength - settingHeaderSource));
                         int tmSettingsLength = DeSerialiseTMSettings(settingBuffer);
-                        if (fileLength - (settingHeaderSource + tmSettingsLength) > 1000)
+                        if (tmSettingsLength > 0 && fileLength - (settingHeaderSource + tmSettingsLength) > 1000)
                         {
                             settingBuffer = new byte[fileLength - (settingHeaderSource + tmSettingsLength)];
                             _fileStream.Seek(settingHeaderSource + tmSettingsLength - 1, SeekOrigin.Begin);
@@ -371,6 +371,7 @@ namespace DalneTec.Common.Recording
             catch (Exception ex)
             {
                 ErrorLogService.Error(GetType(), "Exception reading LIPS ERF header data", ex, "ReadHeader");
+                _fileStream.Dispose();
                 throw;
             }
         }
@@ -1233,7 +1234,7 @@ namespace DalneTec.Common.Recording
         public ImageFrame ReadNextFrame()
         {
             ImageFrame frame = null;
-            ReadFrame(++_currentFrame, ref frame);
+            ReadFrame(_currentFrame++, ref frame);
             return frame;
         }
 

@@ -310,6 +310,7 @@ namespace DalneTec.Common.Recording
       catch (Exception ex)
       {
         ErrorLogService.Error(GetType(), "Exception reading LIPS IMG header data", ex, "ReadHeader");
+        _fileStream.Dispose();
         throw;
       }
       return imageFileHeader;

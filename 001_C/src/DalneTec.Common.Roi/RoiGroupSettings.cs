@@ -58,7 +58,7 @@ namespace DalneTec.Common.Roi
                 var lObjRoiGroupsXml = roiGroupSettingsRoot.Element("RoiGroups");
                 if (lObjRoiGroupsXml != null)
                 {
-                    lObjRoiGroups = lObjRoiGroupsXml.Elements("RoiGroup").Select(x => RoiGroup.FromXml(x)).ToList();
+                    lObjRoiGroups = lObjRoiGroupsXml.Elements("RoiGroup").Select(x => RoiGroup.FromXml(x)).Where(x => x != null).ToList();
                 }
 
                 return new RoiGroupSettings(lDeviceName, new ObservableCollection<RoiGroup>(lObjRoiGroups ?? new List<RoiGroup>()));
@@ -84,6 +84,7 @@ namespace DalneTec.Common.Roi
 
             if (roiGroup != null && RoiGroupList.Any(roiGrp => roiGrp.Name == roiGroup.Name))
             {
+                roiGroup = RoiGroupList.First(roiGrp => roiGrp.Name == roiGroup.Name);
                 RoiGroupList.Remove(roiGroup);
                 roiGroup.RoiGroupIsEnabledChanged -= RoiGroupIsEnabledChanged;
                 isRemoved = true;
@@ -96,6 +97,7 @@ namespace DalneTec.Common.Roi
         {
             foreach (var roiGroup in RoiGroupList)
             {
+                roiGroup.RoiGroupIsEnabledChanged -= RoiGroupIsEnabledChanged;
                 foreach (var availableRoi in roiGroup.AvailableRoisList)
                 {
                     availableRoi.IsDisabled = false;

@@ -19,8 +19,8 @@ namespace DalneTec.Common.TemperatureProcessing.TemperatureCorrections
                         string[] calArray = calLabel2.Split('/');
                         if (calArray.Length > 2)
                         {
-                            double.TryParse(calArray[1], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dlGain);
-                            double.TryParse(calArray[2], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dlOffset);
+                            if (double.TryParse(calArray[1], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double labelGain)) dlGain = labelGain;
+                            if (double.TryParse(calArray[2], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double labelOffset)) dlOffset = labelOffset;
                         }
                     }
                     tempCorrection = new ArcTemperatureCorrection(dlGain, dlOffset);

@@ -519,6 +519,7 @@ namespace DalneTec.Common.TemperatureProcessing
                 catch (Exception ex)
                 {
                     Debug.WriteLine(ex.Message);
+                    throw;
                 }
             }
             return fieldAngleCorrectionData;
