@@ -132,6 +132,10 @@ namespace DalneTec.Tests
             File.WriteAllBytes(unreadable, new byte[50]);
             Assert.False(device.LoadFile(unreadable));
             Assert.False(device.IsFileLoaded);
+            var empty = WriteRecording(0);
+            Assert.False(device.LoadFile(empty));
+            Assert.False(device.IsFileLoaded);
+            Assert.True(RecordingTests.IsReleased(empty));
 
             using var initialized = new ManualResetEventSlim();
             device.InitializationCompleted += (s, e) => initialized.Set();
@@ -292,6 +296,10 @@ namespace DalneTec.Tests
             var loaded = new List<bool>();
             device.FileLoadedChanged += (s, e) => loaded.Add(e.IsLoaded);
             WaitForFrame(device, f => true, device.Play);
+            device.Pause();
+            device.SeekToFrame(3);
+            var positions = new List<int>();
+            device.FramePositionChanged += (s, e) => positions.Add(e.FrameIndex);
 
             device.Disconnect();
             int framesAfter = 0;
@@ -302,6 +310,8 @@ namespace DalneTec.Tests
             Assert.False(device.IsConnected);
             Assert.False(device.IsFileLoaded);
             Assert.Equal(new[] { false }, loaded);
+            Assert.Equal(0, device.CurrentFrameIndex);
+            Assert.Equal(new[] { 0 }, positions);
             Assert.False(tags.ReadTagValue<bool>(new TagId(device.TagIdPrefix, "IsConnected")));
             Assert.Equal("NotConnected", tags.ReadTagValue<string>(new TagId(device.TagIdPrefix, "ConnectionStatus")));
         }

@@ -27,7 +27,7 @@ namespace DalneTec.Tests
         }
 
         /// <summary>True when no reader still holds the file open: on this system an open reader keeps others from locking it.</summary>
-        private static bool IsReleased(string path)
+        internal static bool IsReleased(string path)
         {
             try
             {

@@ -646,6 +646,7 @@ public class PlaybackDevice : CameraBase, IPlaybackDevice
         }
         catch (Exception ex)
         {
+            if (ct.IsCancellationRequested) return;
             _isInitializing = false;
             ErrorLogService.Error(GetType(), "Error during async LUT initialization", ex, nameof(RunInitAsync));
         }
@@ -663,6 +664,7 @@ public class PlaybackDevice : CameraBase, IPlaybackDevice
             _initCts = null;
             _isInitializing = false;
             wasLoaded = _fileReader != null;
+            CurrentFrameIndex = 0;
             _fileReader?.Dispose();
             _fileReader = null;
             _currentFilePath = null;
@@ -670,8 +672,6 @@ public class PlaybackDevice : CameraBase, IPlaybackDevice
             // Clean up cached processed frame
             _cachedProcessedFrame?.Dispose();
             _cachedProcessedFrame = null;
-            
-            CurrentFrameIndex = 0;
         }
 
         if (wasLoaded)
@@ -699,6 +699,8 @@ public class PlaybackDevice : CameraBase, IPlaybackDevice
             _fileReader = ImageFileFactory.OpenRead(filePath);
             if (_fileReader == null || _fileReader.FrameCount <= 0)
             {
+                _fileReader?.Dispose();
+                _fileReader = null;
                 return false;
             }
 
