@@ -24,8 +24,8 @@ public partial class ImageProTcpServer : TcpProcessor
 
     public ImageProTcpServer()
     {
-        StartListeningTask();
         _deviceService = ServiceLocator.Current.GetInstance<DeviceService>();
+        StartListeningTask();
     }
 
     protected override void ProcessCommand(string command, Socket handler)

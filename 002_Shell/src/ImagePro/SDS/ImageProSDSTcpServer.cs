@@ -379,7 +379,7 @@ namespace ImagePro
             }
             catch (Exception ex)
             {
-                success = true;
+                success = false;
                 result = null;
                 ErrorLogService.Error(GetType(),
                     "Process Command Exception ", ex, "ProcessCommand");
