@@ -38,9 +38,9 @@ namespace DalneTec.Tests
             Assert.Equal(6131, correction.RawToTemperaturedK(24569, 1.0, 0, BackgroundMode.Off, 0));
 
             // A field that is not a number keeps its default (gain 0.03611, offset 3000).
-            var defaults = Create(Cameras.ARC, "", "81/0.03611/3000");
-            Assert.Equal(defaults.RawToTemperaturedK(4558, 1.0, 0, BackgroundMode.Off, 0), Create(Cameras.ARC, "", "81/x/3000").RawToTemperaturedK(4558, 1.0, 0, BackgroundMode.Off, 0));
-            Assert.Equal(defaults.RawToTemperaturedK(4558, 1.0, 0, BackgroundMode.Off, 0), Create(Cameras.ARC, "", "81/0.03611/-").RawToTemperaturedK(4558, 1.0, 0, BackgroundMode.Off, 0));
+            var expected = Create(Cameras.ARC, "", "81/0.03611/3000").RawToTemperaturedK(4558, 1.0, 0, BackgroundMode.Off, 0);
+            Assert.Equal(expected, Create(Cameras.ARC, "", "81/x/3000").RawToTemperaturedK(4558, 1.0, 0, BackgroundMode.Off, 0));
+            Assert.Equal(expected, Create(Cameras.ARC, "", "81/0.03611/-").RawToTemperaturedK(4558, 1.0, 0, BackgroundMode.Off, 0));
         }
 
         [Fact]
